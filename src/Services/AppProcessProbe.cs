@@ -1,0 +1,38 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Text.Json;
+
+using dotnet_codex_bootstrapper.Core.Configuration;
+using dotnet_codex_bootstrapper.Core.Paths;
+
+namespace dotnet_codex_bootstrapper.Services;
+
+public sealed class AppProcessProbe : IAppProcessProbe
+{
+	public bool IsRunning(string ExecutablePath)
+	{
+		// Matches on name first, then on the full path, so a program with the same name elsewhere
+		// does not count.
+		foreach(var P in System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(ExecutablePath)))
+		{
+			using(P)
+			{
+				try
+				{
+					if(string.Equals(P.MainModule?.FileName, ExecutablePath, StringComparison.OrdinalIgnoreCase))
+					{
+						return true;
+					}
+				}
+				catch(Exception)
+				{
+					// A process whose module cannot be read is counted as running.
+					return true;
+				}
+			}
+		}
+		return false;
+	}
+}
