@@ -5,7 +5,7 @@ namespace dotnet_codex_bootstrapper.Infrastructure;
 /// <summary>Starts processes.</summary>
 public interface IProcessLauncher
 {
-	IStartedProcess Start(string FileName, string Arguments, string WorkingDirectory, bool RequireElevation);
+	IStartedProcess Start(string FileName, string Arguments, string WorkingDirectory, bool UseShellExecute);
 }
 
 /// <summary>A process started by <see cref="IProcessLauncher"/>.</summary>

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Text.Json;
 
 using dotnet_codex_bootstrapper.Core.Configuration;
-using dotnet_codex_bootstrapper.Core.Paths;
 
 namespace dotnet_codex_bootstrapper.Services;
 

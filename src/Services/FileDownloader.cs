@@ -6,7 +6,6 @@ using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 
 using dotnet_codex_bootstrapper.Core.Configuration;
-using dotnet_codex_bootstrapper.Core.Paths;
 
 namespace dotnet_codex_bootstrapper.Services;
 

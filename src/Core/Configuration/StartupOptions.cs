@@ -73,7 +73,7 @@ public sealed record StartupOptions(
 					// An unrecognised value is not consumed and keeps the current channel.
 					if (Channels.TryParse(Next, out var parsed))
 					{
-						channel = parsed == Configuration.Channel.Canary ? Channels.Default : parsed;
+						channel = parsed;
 						I++;
 					}
 					break;

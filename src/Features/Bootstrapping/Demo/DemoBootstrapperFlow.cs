@@ -221,7 +221,7 @@ public sealed class DemoBootstrapperFlow : IBootstrapperFlow
                 if (Scenario.FailAtDownloadPercent is { } Limit && Percent >= Limit)
                 {
                     Progress.Report(new(
-                        BootstrapperStage.Download,
+                        BootstrapperStage.Downloading,
                         "Update failed",
                         $"Couldn't download {Files[Index].Name}. This failure is simulated.",
                         Percent,
@@ -239,7 +239,7 @@ public sealed class DemoBootstrapperFlow : IBootstrapperFlow
                 if (Ticks % 2 == 0 || FileDone >= Files[Index].Bytes)
                 {
                     Progress.Report(new(
-                        BootstrapperStage.Download,
+                        BootstrapperStage.Downloading,
                         Scenario.BootstrapperUpdate ? "Downloading bootstrapper update" : "Downloading updates",
                         Scenario.BootstrapperUpdate
                             ? "Fetching the new bootstrapper executable."
@@ -288,7 +288,7 @@ public sealed class DemoBootstrapperFlow : IBootstrapperFlow
                 {
                     // The value after Speed is drawn from the range 3 to 9.
                     Progress.Report(new(
-                        BootstrapperStage.Install,
+                        BootstrapperStage.Installing,
                         "Installing updates",
                         "Applying the downloaded files.",
                         Math.Min(100, Done * 100 / Total),
@@ -317,7 +317,7 @@ public sealed class DemoBootstrapperFlow : IBootstrapperFlow
                 : "Nothing needed updating. Nothing is launched in this simulation.";
 
         Progress.Report(new(
-            BootstrapperStage.Launch,
+            BootstrapperStage.Launching,
             "Launching",
             Detail,
             null,
@@ -328,7 +328,7 @@ public sealed class DemoBootstrapperFlow : IBootstrapperFlow
         await Tick(14, Cancel);
 
         Progress.Report(new(
-            BootstrapperStage.Launch,
+            BootstrapperStage.Launching,
             "Launching",
             Detail,
             100,

@@ -1,0 +1,31 @@
+using dotnet_codex_bootstrapper.Core.Versioning;
+using dotnet_codex_bootstrapper.Features.Bootstrapping;
+using dotnet_codex_bootstrapper.Features.Bootstrapping.Demo;
+
+namespace dotnet_codex_bootstrapper.Infrastructure;
+
+/// <summary>Runs every demo scenario with no delay and writes how each one ended.</summary>
+public static class SelfTest
+{
+    public static void Run(string File0)
+    {
+        List<string> Lines = [$"Bootstrapper {BootstrapperVersion.Display}"];
+        foreach (DemoScenario Scenario in DemoScenarios.All)
+        {
+            LastSnapshot Last = new();
+            // The wait completes at once, so the flow finishes before RunAsync returns.
+            new DemoBootstrapperFlow(Scenario, _ => Task.CompletedTask).RunAsync(Last, CancellationToken.None).GetAwaiter().GetResult();
+            Lines.Add($"{Scenario.Name}: {Last.Value?.Outcome}");
+        }
+
+        File.WriteAllLines(File0, Lines);
+    }
+
+    /// <summary>Keeps the latest snapshot, on the reporting thread.</summary>
+    private sealed class LastSnapshot : IProgress<BootstrapperSnapshot>
+    {
+        public BootstrapperSnapshot? Value { get; private set; }
+
+        public void Report(BootstrapperSnapshot Snapshot) => Value = Snapshot;
+    }
+}
