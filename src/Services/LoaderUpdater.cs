@@ -52,6 +52,38 @@ public sealed class LoaderUpdater
             : null;
     }
 
+    /// <summary>
+    /// Keeps the manifest's loader for the live client version at bin/{version}/{md5}.exe below
+    /// the application folder and removes the others. A live version that cannot be read gives
+    /// Unknown; one with no published loader gives Outdated.
+    /// </summary>
+    public async Task<LoaderResult> EnsureAsync(IReadOnlyList<LoaderEntry> Loaders, CancellationToken Cancel)
+    {
+        string? Version;
+        try
+        {
+            Version = await (LiveVersion ?? FetchLiveVersionAsync)(Cancel);
+        }
+        catch (Exception Problem) when (!Cancel.IsCancellationRequested)
+        {
+            AppLog.Warning(Problem, "The live client version could not be read");
+            Version = null;
+        }
+
+        if (string.IsNullOrWhiteSpace(Version))
+            return new LoaderResult(LoaderStatus.Unknown, null, string.Empty);
+
+        LoaderEntry? Loader = Loaders.FirstOrDefault(Entry => string.Equals(Entry.Version, Version, StringComparison.OrdinalIgnoreCase));
+        if (Loader is null)
+            return new LoaderResult(LoaderStatus.Outdated, Version, string.Empty);
+
+        // A loader already there that matches its MD5 is kept as it is.
+        string Target = SafePath.Resolve(Paths.AppDirectory, $"bin/{Version}/{Loader.Md5}.exe");
+        await Downloader.DownloadAsync(Endpoints.LoaderUrl(Version, Loader.Md5), Target, -1, Loader.Md5, null, null, Cancel);
+        RemoveOld(Version, Loader.Md5);
+        return new LoaderResult(LoaderStatus.Ready, Version, Target);
+    }
+
     public void RemoveOld(string KeepVersion, string KeepMd5)
     {
         string BinDirectory = System.IO.Path.Combine(Paths.AppDirectory, "bin");

@@ -1,6 +1,7 @@
 using dotnet_codex_bootstrapper.Core.Configuration;
 using dotnet_codex_bootstrapper.Core.Manifest;
 using dotnet_codex_bootstrapper.Features.Bootstrapping;
+using dotnet_codex_bootstrapper.Features.Bootstrapping.Demo;
 using dotnet_codex_bootstrapper.Infrastructure;
 
 namespace dotnet_codex_bootstrapper.Services;
@@ -15,6 +16,10 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
     private BootstrapperStage Stage = BootstrapperStage.Checking;
     private string? CurrentVersion;
     private string? TargetVersion;
+    private readonly NuGetFetcher Packages = new(Options.Downloader);
+
+    /// <summary>What the last snapshot's footer tells besides the outcome.</summary>
+    private readonly List<string> Notes = [];
 
     public async Task RunAsync(IProgress<BootstrapperSnapshot> Progress, CancellationToken Cancel)
     {
@@ -40,7 +45,22 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
         InstallState? Previous = Options.State.Load();
         CurrentVersion = Previous?.AppVersion;
 
-        FetchedManifest Fetched = await Options.Fetcher.FetchAsync(Options.Channel, Cancel);
+        FetchedManifest Fetched;
+        try
+        {
+            Fetched = await Options.Fetcher.FetchAsync(Options.Channel, Cancel);
+        }
+        catch (CdnException Error) when (Previous is not null && Options.State.LoadCachedManifest(Options.Channel) is not null
+            && File.Exists(SafePath.Resolve(Options.Paths.AppDirectory, Previous.Executable)))
+        {
+            // The installed version starts as it is; nothing is checked or changed without the CDN.
+            AppLog.Warning(Error, "The update service could not be reached; starting the installed version offline");
+            Notes.Add("Started offline: the update service could not be reached");
+            await LaunchAsync(Progress, Previous.Executable, false, string.Empty, Cancel);
+            Finish(Progress, Previous.AppVersion, "Nothing was updated");
+            return;
+        }
+
         Options.State.SaveManifest(Fetched.Bytes);
         UpdateManifest Manifest = Fetched.Manifest;
         TargetVersion = Manifest.Version;
@@ -48,8 +68,21 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
             CurrentVersion == Manifest.Version ? "The application is up to date." : $"Version {Manifest.Version} is available.",
             null, "Comparing versions", $"Channel {Channel}");
 
+        string Staging = Options.Paths.StagingDirectory;
+        // The operation id has SelfUpdater.IsValidOperation's form: 32 hex digits.
+        string Operation = Guid.NewGuid().ToString("N");
+        if (Options.AllowSelfUpdate && Manifest.Bootstrapper is { } Bootstrapper
+            && !string.Equals(Bootstrapper.Version, Options.CurrentVersionText, StringComparison.Ordinal)
+            && await SelfUpdateAsync(Progress, Bootstrapper, Staging, Operation, Cancel))
+            return;
+
+        if (Manifest.Runtime is { } Runtime && !Options.RuntimeDetector.IsInstalled(Runtime.MinimumMajor))
+            await InstallRuntimeAsync(Progress, Runtime, Staging, Cancel);
+
         IntegrityReport Integrity = await Options.Integrity.CheckAsync(Options.Paths.AppDirectory, Manifest.Files,
-            (File0, Token) => Options.Fetcher.Cdn.HeadAsync(Options.Fetcher.Endpoints.AppFileUrl(Manifest.Version, File0.Path), Token),
+            (File0, Token) => File0.Package is null
+                ? Options.Fetcher.Cdn.HeadAsync(Options.Fetcher.Endpoints.AppFileUrl(Manifest.Version, File0.Path), Token)
+                : Task.FromResult(Recorded(Previous, File0)!),
             new Relay<(int Done, int Total, string Path)>(Step => Report(Progress, BootstrapperStage.Integrity, "Checking file integrity",
                 "Comparing installed files with the expected hashes.", Step.Done * 100.0 / Step.Total, "Verifying file",
                 $"Verified {Step.Done} of {Step.Total}", Step.Path)),
@@ -59,35 +92,34 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
             Fetch.Count == 0 ? "All files are intact." : $"{Fetch.Count} files will be downloaded.",
             100, "Verification complete", $"Verified {Manifest.Files.Count} of {Manifest.Files.Count} · {Fetch.Count} need fetching");
 
-        string Staging = Options.Paths.StagingDirectory;
-        await DownloadAsync(Progress, Manifest, Fetch, Integrity, Staging, Cancel);
+        List<(PackageEntry Package, List<FileEntry> Members)> Needed = [.. Fetch.Where(File0 => File0.Package is not null)
+            .GroupBy(File0 => File0.Package!, StringComparer.OrdinalIgnoreCase)
+            .Select(Group => (Manifest.Packages!.First(Package => string.Equals(NuGetFetcher.KeyOf(Package), Group.Key, StringComparison.OrdinalIgnoreCase)), Group.ToList()))];
+        await DownloadAsync(Progress, Manifest, Fetch, Needed, Integrity, Staging, Cancel);
 
-        // The operation id has SelfUpdater.IsValidOperation's form: 32 hex digits.
-        string Operation = Guid.NewGuid().ToString("N");
         bool Applied = Fetch.Count > 0;
+        Dictionary<string, LocalFile> Extracted = new(StringComparer.OrdinalIgnoreCase);
         if (Applied)
         {
+            foreach ((PackageEntry Package, List<FileEntry> Members) in Needed)
+            {
+                Report(Progress, BootstrapperStage.Installing, "Installing updates", "Extracting files from their packages.", null,
+                    "Extracting package", $"{Package.Id} {Package.Version} · {Members.Count} files", NuGetFetcher.KeyOf(Package));
+                foreach ((string Path0, LocalFile Found) in await NuGetFetcher.ExtractAsync(NuGetFetcher.PackageFile(Staging, Package),
+                    [.. Members.Select(Member => (Member, Installer.StageFile(Staging, Member.Path)))], Cancel))
+                    Extracted[Path0] = Found;
+            }
+
             await WaitForAppToCloseAsync(Progress, Manifest, Cancel);
             Report(Progress, BootstrapperStage.Installing, "Installing updates", "Applying the downloaded files.", null,
                 "Replacing files", $"{Fetch.Count} files");
             Options.Installer.Apply(Operation, Staging, Fetch, Manifest.Executable);
         }
 
-        Report(Progress, BootstrapperStage.Launching, "Launching", "Starting Codex.", null,
-            Options.LaunchApp ? "Starting Codex" : "Finishing up", Applied ? "Updates applied" : "Nothing needed updating");
-        if (Options.LaunchApp)
-        {
-            try
-            {
-                await Task.Run(() => Options.Launcher.Launch(Options.Paths.AppDirectory, Manifest.Executable), Cancel);
-            }
-            catch (UpdateException) when (Applied)
-            {
-                AppLog.Warning("Codex did not start; restoring the previous files");
-                Options.Installer.RollbackOperation(Operation);
-                throw;
-            }
-        }
+        if (Options.Loaders is not null)
+            await UpdateLoaderAsync(Manifest, Cancel);
+
+        await LaunchAsync(Progress, Manifest.Executable, Applied, Operation, Cancel);
 
         List<string> Orphans = Previous is null ? [] : [.. Previous.Files.Keys
             .Where(Path0 => !Manifest.Files.Any(File0 => string.Equals(File0.Path, Path0, StringComparison.OrdinalIgnoreCase)))];
@@ -96,11 +128,12 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
         Dictionary<string, FileRecord> Records = new(StringComparer.OrdinalIgnoreCase);
         foreach (FileEntry File0 in Manifest.Files)
         {
-            // A file that was already valid is recorded as found; a fetched one as the CDN described it.
+            // Extracted members as extracted, files that were valid as found, fetched files as the CDN described them.
             RemoteInfo Expected = Integrity.Expected[File0.Path];
-            Records[File0.Path] = Integrity.Local.TryGetValue(File0.Path, out LocalFile? Found) && !Fetch.Contains(File0)
-                ? new FileRecord(Found.Md5, Found.Length)
-                : new FileRecord(Expected.Md5 ?? string.Empty, Expected.Length);
+            LocalFile Known = Extracted.TryGetValue(File0.Path, out LocalFile? Member) ? Member
+                : Integrity.Local.TryGetValue(File0.Path, out LocalFile? Found) && !Fetch.Contains(File0) ? Found
+                : new LocalFile(Expected.Md5 ?? string.Empty, Expected.Length);
+            Records[File0.Path] = new FileRecord(Known.Md5, Known.Length, File0.Package);
         }
 
         InstallState State = new(Manifest.Version, Manifest.Executable, Options.CurrentVersionText, Channel, Records, DateTimeOffset.UtcNow);
@@ -108,32 +141,156 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
         DeleteStaging(Staging);
         Options.Shortcuts?.Ensure(Options.Paths, Manifest.Executable, State);
 
-        CurrentVersion = Manifest.Version;
+        Finish(Progress, Manifest.Version, Applied ? $"{Fetch.Count} files updated" : "Nothing needed updating");
+    }
+
+    /// <summary>The last snapshot: Completed, with the window asked to close.</summary>
+    private void Finish(IProgress<BootstrapperSnapshot> Progress, string Version, string Footer)
+    {
+        CurrentVersion = Version;
         Progress.Report(new(BootstrapperStage.Launching, Options.LaunchApp ? "Codex is running" : "Codex is up to date",
-            $"Version {Manifest.Version} is installed.", 100, "Finished",
-            Applied ? $"{Fetch.Count} files updated" : "Nothing needed updating",
+            $"Version {Version} is installed.", 100, "Finished", string.Join(" · ", [Footer, .. Notes]),
             BootstrapperOutcome.Completed, CurrentVersion: CurrentVersion, TargetVersion: TargetVersion, ExitRequested: true));
     }
 
-    private async Task DownloadAsync(IProgress<BootstrapperSnapshot> Progress, UpdateManifest Manifest, IReadOnlyList<FileEntry> Fetch,
-        IntegrityReport Integrity, string Staging, CancellationToken Cancel)
+    private async Task LaunchAsync(IProgress<BootstrapperSnapshot> Progress, string Executable, bool Applied, string Operation, CancellationToken Cancel)
     {
-        long Total = Fetch.Sum(File0 => Math.Max(0, Integrity.Expected[File0.Path].Length));
-        long Done = 0;
-        for (int Index = 0; Index < Fetch.Count; Index++)
+        Report(Progress, BootstrapperStage.Launching, "Launching", "Starting Codex.", null,
+            Options.LaunchApp ? "Starting Codex" : "Finishing up", Applied ? "Updates applied" : "Nothing needed updating");
+        if (!Options.LaunchApp)
+            return;
+
+        try
         {
-            FileEntry File0 = Fetch[Index];
+            await Task.Run(() => Options.Launcher.Launch(Options.Paths.AppDirectory, Executable), Cancel);
+        }
+        catch (UpdateException) when (Applied)
+        {
+            AppLog.Warning("Codex did not start; restoring the previous files");
+            Options.Installer.RollbackOperation(Operation);
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// True when the new bootstrapper took over. A staged copy that fails validation, or a
+    /// replacement that does not complete, leaves the current one running the update.
+    /// </summary>
+    private async Task<bool> SelfUpdateAsync(IProgress<BootstrapperSnapshot> Progress, BootstrapperEntry Bootstrapper, string Staging,
+        string Operation, CancellationToken Cancel)
+    {
+        string Staged = Installer.StageFile(Staging, "bootstrapper/" + DemoFileCatalog.BootstrapperExecutable);
+        Uri Url = Options.Fetcher.Endpoints.BootstrapperUrl(Bootstrapper.Version);
+        string Reason;
+        try
+        {
+            RemoteInfo Remote = await Options.Fetcher.Cdn.HeadAsync(Url, Cancel);
+            await Options.Downloader.DownloadAsync(Url, Staged, Remote.Length, null, Bootstrapper.Sha256,
+                new Relay<DownloadProgress>(Step => Report(Progress, BootstrapperStage.Downloading, "Downloading bootstrapper update",
+                    "Fetching the new bootstrapper executable.", Percent(Step.BytesDone, Step.BytesTotal), "Downloading executable",
+                    $"Bootstrapper {Bootstrapper.Version}", DemoFileCatalog.BootstrapperExecutable, Step.BytesPerSecond)),
+                Cancel);
+            SelfUpdater.ValidateStagedExecutable(Staged, Bootstrapper.Version);
+            Report(Progress, BootstrapperStage.Installing, "Updating the bootstrapper", "Handing over to the new bootstrapper.",
+                null, "Handing over", $"Bootstrapper {Bootstrapper.Version}");
+            SelfUpdateResult Result = await Task.Run(() => Options.SelfUpdater.ReplaceAndRestart(Options.CurrentExecutable, Staged,
+                Bootstrapper.Version, Operation, Options.HandoffArguments), Cancel);
+            if (Result.Success)
+            {
+                Progress.Report(new(BootstrapperStage.Launching, "Restarting", $"The bootstrapper restarts with version {Bootstrapper.Version}.",
+                    100, "Handing over", Result.Message, BootstrapperOutcome.Completed, CurrentVersion: CurrentVersion,
+                    TargetVersion: TargetVersion, ExitRequested: true));
+                return true;
+            }
+
+            Reason = Result.Message;
+        }
+        catch (UpdateException Error) when (Error.Code == "E-SELF")
+        {
+            Reason = Error.Message;
+        }
+
+        AppLog.Warning("The bootstrapper was not updated: {Reason}", Reason);
+        Notes.Add("Bootstrapper not updated: " + Reason);
+        Report(Progress, BootstrapperStage.Checking, "Checking for updates", "The bootstrapper stays at its current version.",
+            null, "Continuing with the current bootstrapper", Notes[^1]);
+        return false;
+    }
+
+    private async Task InstallRuntimeAsync(IProgress<BootstrapperSnapshot> Progress, RuntimeEntry Runtime, string Staging, CancellationToken Cancel)
+    {
+        const string Name = "the .NET Desktop Runtime";
+        RemoteInfo Remote = await Options.Fetcher.Cdn.HeadAsync(new Uri(Runtime.InstallerUrl), Cancel);
+        Report(Progress, BootstrapperStage.Downloading, "Downloading " + Name, $"Codex needs {Name} {Runtime.MinimumMajor} or later.",
+            null, "Downloading installer", BootstrapperSnapshot.FormatBytes(Math.Max(0, Remote.Length)));
+        // InstallAsync runs the installer once the download's last report is in.
+        await Options.RuntimeInstaller.InstallAsync(Runtime, Staging, Remote.Length,
+            new Relay<DownloadProgress>(Step => Report(Progress,
+                Step.BytesDone >= Step.BytesTotal ? BootstrapperStage.Installing : BootstrapperStage.Downloading,
+                (Step.BytesDone >= Step.BytesTotal ? "Installing " : "Downloading ") + Name,
+                $"Codex needs {Name} {Runtime.MinimumMajor} or later.", Percent(Step.BytesDone, Step.BytesTotal),
+                Step.BytesDone >= Step.BytesTotal ? "Running the installer" : "Downloading installer",
+                $"{BootstrapperSnapshot.FormatBytes(Step.BytesDone)} of {BootstrapperSnapshot.FormatBytes(Step.BytesTotal)}",
+                null, Step.BytesPerSecond)),
+            Cancel);
+    }
+
+    /// <summary>A loader problem is told in the footer and never fails the update.</summary>
+    private async Task UpdateLoaderAsync(UpdateManifest Manifest, CancellationToken Cancel)
+    {
+        try
+        {
+            LoaderResult Result = await Options.Loaders!.EnsureAsync(Manifest.Loaders ?? [], Cancel);
+            if (Result.Status == LoaderStatus.Outdated)
+                Notes.Add($"No loader is published yet for client version {Result.RobloxVersion}");
+            else if (Result.Status == LoaderStatus.Unknown)
+                Notes.Add("The live client version could not be read");
+        }
+        catch (UpdateException Error)
+        {
+            AppLog.Warning(Error, "The loader could not be updated");
+            Notes.Add("The loader could not be updated");
+        }
+    }
+
+    /// <summary>A member's expected identity is its record from the install it came with, if any.</summary>
+    private static RemoteInfo? Recorded(InstallState? Previous, FileEntry Member) =>
+        Previous?.Files.TryGetValue(Member.Path, out FileRecord? Record) == true
+        && string.Equals(Record.Package, Member.Package, StringComparison.OrdinalIgnoreCase)
+            ? new RemoteInfo(Record.Md5, Record.Length)
+            : null;
+
+    private async Task DownloadAsync(IProgress<BootstrapperSnapshot> Progress, UpdateManifest Manifest, IReadOnlyList<FileEntry> Fetch,
+        List<(PackageEntry Package, List<FileEntry> Members)> Needed, IntegrityReport Integrity, string Staging, CancellationToken Cancel)
+    {
+        List<FileEntry> Plain = [.. Fetch.Where(File0 => File0.Package is null)];
+        List<(string Name, long Size, Func<IProgress<DownloadProgress>, Task> Start)> Downloads = [.. Plain.Select(File0 =>
+        {
             RemoteInfo Expected = Integrity.Expected[File0.Path];
+            return (File0.Path, Expected.Length, (Func<IProgress<DownloadProgress>, Task>)(Relay => Options.Downloader.DownloadAsync(
+                Options.Fetcher.Endpoints.AppFileUrl(Manifest.Version, File0.Path), Installer.StageFile(Staging, File0.Path),
+                Expected.Length, Expected.Md5, null, Relay, Cancel)));
+        })];
+        foreach ((PackageEntry Package, _) in Needed)
+        {
+            // A package is verified by its SHA-256; its size comes from a HEAD of its address.
+            long Size = (await Options.Fetcher.Cdn.HeadAsync(Options.Fetcher.Endpoints.NuGetPackageUrl(Package.Id, Package.Version), Cancel)).Length;
+            Downloads.Add((NuGetFetcher.KeyOf(Package), Size,
+                Relay => Packages.DownloadAsync(Options.Fetcher.Endpoints, Package, Staging, Size, Relay, Cancel)));
+        }
+
+        long Total = Downloads.Sum(Download => Math.Max(0, Download.Size));
+        long Done = 0;
+        for (int Index = 0; Index < Downloads.Count; Index++)
+        {
+            (string Name, long Size, Func<IProgress<DownloadProgress>, Task> Start) = Downloads[Index];
             int Number = Index + 1;
             long Before = Done;
-            await Options.Downloader.DownloadAsync(Options.Fetcher.Endpoints.AppFileUrl(Manifest.Version, File0.Path),
-                Installer.StageFile(Staging, File0.Path), Expected.Length, Expected.Md5, null,
-                new Relay<DownloadProgress>(Step => Report(Progress, BootstrapperStage.Downloading, "Downloading updates",
-                    "Fetching changed application files.", Percent(Before + Step.BytesDone, Total), "Downloading file",
-                    $"File {Number} of {Fetch.Count} · {BootstrapperSnapshot.FormatBytes(Before + Step.BytesDone)} of {BootstrapperSnapshot.FormatBytes(Total)}",
-                    File0.Path, Step.BytesPerSecond)),
-                Cancel);
-            Done += Math.Max(0, Expected.Length);
+            await Start(new Relay<DownloadProgress>(Step => Report(Progress, BootstrapperStage.Downloading, "Downloading updates",
+                "Fetching changed application files.", Percent(Before + Step.BytesDone, Total), "Downloading file",
+                $"File {Number} of {Downloads.Count} · {BootstrapperSnapshot.FormatBytes(Before + Step.BytesDone)} of {BootstrapperSnapshot.FormatBytes(Total)}",
+                Name, Step.BytesPerSecond)));
+            Done += Math.Max(0, Size);
         }
     }
 

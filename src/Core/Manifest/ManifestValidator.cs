@@ -56,7 +56,7 @@ public static class ManifestValidator
             throw new ManifestException("The manifest's executable is not among its files.");
         if (Manifest.Bootstrapper is { } Bootstrapper && (string.IsNullOrWhiteSpace(Bootstrapper.Version) || !IsHex(Bootstrapper.Sha256, 64)))
             throw new ManifestException("The manifest's bootstrapper entry is malformed.");
-        if (Manifest.Runtime is { } Runtime && (string.IsNullOrWhiteSpace(Runtime.InstallerUrl) || !IsHex(Runtime.Sha256, 64)))
+        if (Manifest.Runtime is { } Runtime && (!Uri.IsWellFormedUriString(Runtime.InstallerUrl, UriKind.Absolute) || !IsHex(Runtime.Sha256, 64)))
             throw new ManifestException("The manifest's runtime entry is malformed.");
 
         IReadOnlyList<LoaderEntry> Loaders = Manifest.Loaders ?? [];
