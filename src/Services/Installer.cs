@@ -215,7 +215,7 @@ public sealed class Installer(BootstrapperPaths Paths, IAppProcessProbe Probe)
         }
     }
 
-    private static void TryDelete(string Directory0)
+    internal static void TryDelete(string Directory0)
     {
         try
         {

@@ -138,7 +138,7 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
 
         InstallState State = new(Manifest.Version, Manifest.Executable, Options.CurrentVersionText, Channel, Records, DateTimeOffset.UtcNow);
         Options.State.Save(State);
-        DeleteStaging(Staging);
+        Installer.TryDelete(Staging);
         Options.Shortcuts?.Ensure(Options.Paths, Manifest.Executable, State);
 
         Finish(Progress, Manifest.Version, Applied ? $"{Fetch.Count} files updated" : "Nothing needed updating");
@@ -307,19 +307,6 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
     }
 
     private static double Percent(long Done, long Total) => Total > 0 ? Math.Min(100, Done * 100.0 / Total) : 100;
-
-    private static void DeleteStaging(string Staging)
-    {
-        try
-        {
-            if (Directory.Exists(Staging))
-                Directory.Delete(Staging, recursive: true);
-        }
-        catch (Exception Error) when (Error is IOException or UnauthorizedAccessException)
-        {
-            AppLog.Warning(Error, "The staging folder could not be removed");
-        }
-    }
 
     private void Report(IProgress<BootstrapperSnapshot> Progress, BootstrapperStage Next, string Title, string Description,
         double? Percent, string Operation, string Footer, string? File0 = null, double? Speed = null)
