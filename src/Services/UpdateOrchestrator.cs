@@ -155,7 +155,8 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
 
     private async Task LaunchAsync(IProgress<BootstrapperSnapshot> Progress, string Executable, bool Applied, string Operation, CancellationToken Cancel)
     {
-        Report(Progress, BootstrapperStage.Launching, "Launching", "Starting Codex.", null,
+        Report(Progress, BootstrapperStage.Launching, "Launching",
+            Options.LaunchApp ? "Starting Codex." : "Codex is ready. Nothing is launched.", null,
             Options.LaunchApp ? "Starting Codex" : "Finishing up", Applied ? "Updates applied" : "Nothing needed updating");
         if (!Options.LaunchApp)
             return;

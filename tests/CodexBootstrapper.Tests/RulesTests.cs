@@ -90,8 +90,11 @@ public sealed class RulesTests
         Assert.True(CdnEndpoints.IsAllowedRuntimeUrl("https://builds.dotnet.microsoft.com/dotnet/x.exe"));
         Assert.False(CdnEndpoints.IsAllowedRuntimeUrl("http://builds.dotnet.microsoft.com/dotnet/x.exe"));
         Assert.False(CdnEndpoints.IsAllowedRuntimeUrl("https://builds.dotnet.microsoft.com.evil.test/x.exe"));
-        Assert.True(CdnEndpoints.IsAllowedNuGetUrl(new Uri("https://api.nuget.org/v3-flatcontainer/p/1/p.1.nupkg")));
-        Assert.False(CdnEndpoints.IsAllowedNuGetUrl(new Uri("https://api.nuget.org/v3/index.json")));
+        Assert.True(CdnEndpoints.IsAllowedNuGetUrl(new Uri("https://packages.example/v3/Some.Pkg/1.0.0/some.pkg.1.0.0.nupkg")));
+        foreach (string Url in new[] { "http://packages.example/p/1/p.1.nupkg", "https://packages.example/v3/index.json",
+            "https://packages.example/p/1/p.nuspec", "https://packages.example/p/1/", "https://packages.example/p/1/q.1.nupkg",
+            "https://packages.example/p/1/p.2.nupkg" })
+            Assert.False(CdnEndpoints.IsAllowedNuGetUrl(new Uri(Url)), Url);
 
         CdnClient Client = new(CdnClient.CreateHttpClient(), Endpoints, new RetryPolicy(1));
         UpdateException Refused = await Assert.ThrowsAsync<UpdateException>(() => Client.GetBytesAsync(new Uri("http://elsewhere.invalid/x"), 10, CancellationToken.None));

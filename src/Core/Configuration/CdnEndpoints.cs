@@ -4,7 +4,8 @@ namespace dotnet_codex_bootstrapper.Core.Configuration;
 
 /// <summary>
 /// The update CDN's addresses. Every request is pinned to the base address's scheme, host and
-/// port, except the runtime installer and NuGet packages, which have their own pinned hosts.
+/// port, except the runtime installer, which has its own pinned hosts, and NuGet packages,
+/// which are allowed by the form of their address.
 /// </summary>
 public sealed class CdnEndpoints
 {
@@ -56,11 +57,12 @@ public sealed class CdnEndpoints
         && Parsed.Scheme == Uri.UriSchemeHttps
         && RuntimeHosts.Contains(Parsed.Host, StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>An https package file at <c>…/{id}/{version}/{id}.{version}.nupkg</c> on any host: the manifest's SHA-256 vouches for every package wherever it is served.</summary>
     public static bool IsAllowedNuGetUrl(Uri Url) =>
         Url.IsAbsoluteUri
         && Url.Scheme == Uri.UriSchemeHttps
-        && string.Equals(Url.Host, "api.nuget.org", StringComparison.OrdinalIgnoreCase)
-        && Url.AbsolutePath.StartsWith("/v3-flatcontainer/", StringComparison.OrdinalIgnoreCase);
+        && Url.AbsolutePath.Split('/') is [.., { Length: > 0 } Id, { Length: > 0 } Version, var FileName]
+        && string.Equals(FileName, $"{Id}.{Version}.nupkg", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Each path segment is escaped, so names with spaces, '#' or '?' stay one path.</summary>
     private Uri At(string Relative) =>
