@@ -226,13 +226,16 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
             null, "Downloading installer", BootstrapperSnapshot.FormatBytes(Math.Max(0, Remote.Length)));
         // InstallAsync runs the installer once the download's last report is in.
         await Options.RuntimeInstaller.InstallAsync(Runtime, Staging, Remote.Length,
-            new Relay<DownloadProgress>(Step => Report(Progress,
-                Step.BytesDone >= Step.BytesTotal ? BootstrapperStage.Installing : BootstrapperStage.Downloading,
-                (Step.BytesDone >= Step.BytesTotal ? "Installing " : "Downloading ") + Name,
-                $"Codex needs {Name} {Runtime.MinimumMajor} or later.", Percent(Step.BytesDone, Step.BytesTotal),
-                Step.BytesDone >= Step.BytesTotal ? "Running the installer" : "Downloading installer",
-                $"{BootstrapperSnapshot.FormatBytes(Step.BytesDone)} of {BootstrapperSnapshot.FormatBytes(Step.BytesTotal)}",
-                null, Step.BytesPerSecond)),
+            new Relay<DownloadProgress>(Step =>
+            {
+                bool Downloaded = Step.BytesDone >= Step.BytesTotal;
+                Report(Progress, Downloaded ? BootstrapperStage.Installing : BootstrapperStage.Downloading,
+                    (Downloaded ? "Installing " : "Downloading ") + Name,
+                    $"Codex needs {Name} {Runtime.MinimumMajor} or later.", Percent(Step.BytesDone, Step.BytesTotal),
+                    Downloaded ? "Running the installer" : "Downloading installer",
+                    $"{BootstrapperSnapshot.FormatBytes(Step.BytesDone)} of {BootstrapperSnapshot.FormatBytes(Step.BytesTotal)}",
+                    null, Step.BytesPerSecond);
+            }),
             Cancel);
     }
 
