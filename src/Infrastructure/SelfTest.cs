@@ -12,20 +12,13 @@ public static class SelfTest
         List<string> Lines = [$"Bootstrapper {BootstrapperVersion.Display}"];
         foreach (DemoScenario Scenario in DemoScenarios.All)
         {
-            LastSnapshot Last = new();
+            BootstrapperSnapshot? Last = null;
             // The wait completes at once, so the flow finishes before RunAsync returns.
-            new DemoBootstrapperFlow(Scenario, _ => Task.CompletedTask).RunAsync(Last, CancellationToken.None).GetAwaiter().GetResult();
-            Lines.Add($"{Scenario.Name}: {Last.Value?.Outcome}");
+            new DemoBootstrapperFlow(Scenario, _ => Task.CompletedTask)
+                .RunAsync(new Relay<BootstrapperSnapshot>(Snapshot => Last = Snapshot), CancellationToken.None).GetAwaiter().GetResult();
+            Lines.Add($"{Scenario.Name}: {Last?.Outcome}");
         }
 
         File.WriteAllLines(File0, Lines);
-    }
-
-    /// <summary>Keeps the latest snapshot, on the reporting thread.</summary>
-    private sealed class LastSnapshot : IProgress<BootstrapperSnapshot>
-    {
-        public BootstrapperSnapshot? Value { get; private set; }
-
-        public void Report(BootstrapperSnapshot Snapshot) => Value = Snapshot;
     }
 }

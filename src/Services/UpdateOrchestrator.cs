@@ -319,10 +319,4 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
         Progress.Report(new(Next, Title, Description, Percent, Operation, Footer, BootstrapperOutcome.Running, File0, Speed,
             CurrentVersion: CurrentVersion, TargetVersion: TargetVersion));
     }
-
-    /// <summary>Passes each report on at once, on the reporting thread.</summary>
-    private sealed class Relay<T>(Action<T> Handler) : IProgress<T>
-    {
-        public void Report(T Value) => Handler(Value);
-    }
 }
