@@ -1,6 +1,7 @@
 namespace dotnet_codex_bootstrapper.Services;
 
 using System.Security.Cryptography.X509Certificates;
+using Microsoft.Security.Extensions;
 using dotnet_codex_bootstrapper.Core.Manifest;
 using dotnet_codex_bootstrapper.Infrastructure;
 
@@ -88,18 +89,21 @@ public sealed class RuntimeInstaller
         await RunInstallerAsync(Installer, Cancel);
     }
 
-    /// <summary>Confirms an Authenticode Microsoft publisher chain on the installer.</summary>
+    /// <summary>Confirms a valid Authenticode signature with a Microsoft publisher chain on the installer.</summary>
     public static bool IsMicrosoftSigned(string Path0)
     {
         try
         {
+            using FileStream Stream = File.OpenRead(Path0);
             using X509Certificate2 Certificate = new(X509Certificate2.CreateFromSignedFile(Path0));
             using X509Chain Chain = new();
             // Revocation is not queried, so building the chain needs no revocation server.
             Chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-            // Both the subject organisation and a chain to a trusted root are required. An
-            // unsigned file makes CreateFromSignedFile throw, which ends as false.
-            return Certificate.Subject.Contains("O=Microsoft Corporation", StringComparison.OrdinalIgnoreCase)
+            // The signature must cover the file as it is, and both the subject organisation and a
+            // chain to a trusted root are required. An unsigned file makes CreateFromSignedFile
+            // throw, which ends as false.
+            return FileSignatureInfo.GetFromFileStream(Stream).State == SignatureState.SignedAndTrusted
+                && Certificate.Subject.Contains("O=Microsoft Corporation", StringComparison.OrdinalIgnoreCase)
                 && Chain.Build(Certificate);
         }
         catch (System.Security.Cryptography.CryptographicException)
