@@ -149,8 +149,8 @@ public sealed class FileDownloader
         }
 
         // A .part file that already holds every expected byte sends no request and goes straight
-        // to verification.
-        if(ExpectedSize < 0 || Have < ExpectedSize)
+        // to verification. With no .part at all, even an empty file is fetched.
+        if(ExpectedSize < 0 || Have < ExpectedSize || !File.Exists(Part))
         {
             await TransferAsync(Url, Part, Have, ExpectedSize, Progress, Cancel);
         }

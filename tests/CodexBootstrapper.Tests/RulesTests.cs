@@ -115,6 +115,12 @@ public sealed class RulesTests
 
         Assert.Equal("XXXXXWORLD", File.ReadAllText(Destination));
         Assert.False(File.Exists(Destination + ".part"));
+
+        // An empty file has no .part to start from and is still fetched.
+        Cdn.Put("empty.bin", []);
+        string Empty = Path.Combine(Temp.Folder(), "empty.bin");
+        await Downloader(Cdn).DownloadAsync(new Uri(Cdn.Endpoints.BaseUrl, "empty.bin"), Empty, 0, null, null, null, CancellationToken.None);
+        Assert.Equal(0, new FileInfo(Empty).Length);
     }
 
     [Fact]
