@@ -151,6 +151,7 @@ public sealed class Installer(BootstrapperPaths Paths, IAppProcessProbe Probe)
     {
         // Undo in reverse install order. Entries never reached have neither a backup nor a new
         // file, so they are skipped and their originals stay in place.
+        var restored = true;
         foreach (var entry in Journal.Entries.Reverse())
         {
             try
@@ -171,7 +172,14 @@ public sealed class Installer(BootstrapperPaths Paths, IAppProcessProbe Probe)
             catch (Exception error) when (error is IOException or UnauthorizedAccessException or ManifestException)
             {
                 AppLog.Error(error, "Rollback of {Path} failed", entry.Path);
+                restored = false;
             }
+        }
+
+        // A failed restore keeps the backups and the journal, so the next launch replays it.
+        if (!restored)
+        {
+            return;
         }
 
         TryDelete(Path.Combine(Paths.RollbackDirectory, Journal.Operation));

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using dotnet_codex_bootstrapper.Core.Configuration;
 using dotnet_codex_bootstrapper.Core.Manifest;
 using dotnet_codex_bootstrapper.Services;
@@ -173,6 +174,20 @@ public sealed class RulesTests
         Assert.Equal("old", File.ReadAllText(Path.Combine(Paths.AppDirectory, "a.txt")));
         Assert.False(File.Exists(Paths.JournalFile));
         Assert.False(Installer.RecoverInterrupted());
+
+        // An original that cannot be put back keeps its backup and the journal, and the next start restores it.
+        string Backup = Path.Combine(Paths.RollbackDirectory, "op2", "a.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(Backup)!);
+        File.Move(Path.Combine(Paths.AppDirectory, "a.txt"), Backup);
+        Directory.CreateDirectory(Path.Combine(Paths.AppDirectory, "a.txt", "in-the-way"));
+        File.WriteAllText(Paths.JournalFile, JsonSerializer.Serialize(new InstallJournal("op2", [new JournalEntry("a.txt", true, Backup)]),
+            new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        Installer.RecoverInterrupted();
+        Assert.True(File.Exists(Backup));
+        Directory.Delete(Path.Combine(Paths.AppDirectory, "a.txt"), true);
+        Assert.True(Installer.RecoverInterrupted());
+        Assert.Equal("old", File.ReadAllText(Path.Combine(Paths.AppDirectory, "a.txt")));
+        Assert.False(File.Exists(Paths.JournalFile));
     }
 
     [Fact]
