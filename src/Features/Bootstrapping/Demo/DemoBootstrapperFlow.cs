@@ -324,7 +324,7 @@ public sealed class DemoBootstrapperFlow : IBootstrapperFlow
             Scenario.BootstrapperUpdate ? "Handing over (simulated)" : "Finishing up (simulated)",
             Installed ? "Updates applied in the simulation" : "Download and install were skipped",
             BootstrapperOutcome.Running,
-            CurrentVersion: Scenario.BootstrapperUpdate ? "1.5.0-stable.20261101" : "4.4.0-stable.20260907"));
+            CurrentVersion: Scenario.BootstrapperUpdate || Installed ? TargetVersion : CurrentVersion));
         await Tick(14, Cancel);
 
         Progress.Report(new(
@@ -335,6 +335,6 @@ public sealed class DemoBootstrapperFlow : IBootstrapperFlow
             "Finished",
             "Completed · simulation only",
             BootstrapperOutcome.Completed,
-            CurrentVersion: Scenario.BootstrapperUpdate ? "1.5.0-stable.20261101" : "4.4.0-stable.20260907"));
+            CurrentVersion: Scenario.BootstrapperUpdate || Installed ? TargetVersion : CurrentVersion));
     }
 }
