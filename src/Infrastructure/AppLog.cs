@@ -11,12 +11,12 @@ public static class AppLog
     /// <summary>Logs to a file in the first directory that can be created and written.</summary>
     public static void Initialize(IReadOnlyList<string> Directories, string Version, string Channel)
     {
-        foreach (string Directory0 in Directories)
+        foreach (string Folder in Directories)
         {
             try
             {
-                Directory.CreateDirectory(Directory0);
-                string Probe = Path.Combine(Directory0, $".write-test-{Guid.NewGuid():N}");
+                Directory.CreateDirectory(Folder);
+                string Probe = Path.Combine(Folder, $".write-test-{Guid.NewGuid():N}");
                 File.WriteAllText(Probe, string.Empty);
                 File.Delete(Probe);
             }
@@ -29,7 +29,7 @@ public static class AppLog
             Log = new LoggerConfiguration()
                 .Enrich.WithProperty("Version", Version)
                 .Enrich.WithProperty("Channel", Channel)
-                .WriteTo.File(Path.Combine(Directory0, "bootstrapper.log"),
+                .WriteTo.File(Path.Combine(Folder, "bootstrapper.log"),
                     outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Version} {Channel} {Message:lj}{NewLine}{Exception}")
                 .CreateLogger();
             return;

@@ -7,7 +7,7 @@ namespace dotnet_codex_bootstrapper.Infrastructure;
 /// <summary>Runs every demo scenario with no delay and writes how each one ended.</summary>
 public static class SelfTest
 {
-    public static void Run(string File0)
+    public static void Run(string OutputFile)
     {
         List<string> Lines = [$"Bootstrapper {BootstrapperVersion.Display}"];
         foreach (DemoScenario Scenario in DemoScenarios.All)
@@ -19,6 +19,6 @@ public static class SelfTest
             Lines.Add($"{Scenario.Name}: {Last?.Outcome}");
         }
 
-        File.WriteAllLines(File0, Lines);
+        File.WriteAllLines(OutputFile, Lines);
     }
 }

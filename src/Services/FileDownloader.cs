@@ -38,10 +38,10 @@ public sealed class FileDownloader
     /// <summary>
     /// The lower-case MD5 of a file, streamed rather than read whole.
     /// </summary>
-    public static async Task<string> Md5OfAsync(string Path0, CancellationToken Cancel)
+    public static async Task<string> Md5OfAsync(string FilePath, CancellationToken Cancel)
     {
         // Reads in chunks, so large files never sit in memory whole.
-        await using var Stream = OpenForHash(Path0);
+        await using var Stream = OpenForHash(FilePath);
         var Hash = await MD5.HashDataAsync(Stream, Cancel);
         return Convert.ToHexStringLower(Hash);
     }
@@ -49,9 +49,9 @@ public sealed class FileDownloader
     /// <summary>
     /// The lower-case SHA-256 of a file.
     /// </summary>
-    public static async Task<string> Sha256OfAsync(string Path0, CancellationToken Cancel)
+    public static async Task<string> Sha256OfAsync(string FilePath, CancellationToken Cancel)
     {
-        await using var Stream = OpenForHash(Path0);
+        await using var Stream = OpenForHash(FilePath);
         var Hash = await SHA256.HashDataAsync(Stream, Cancel);
         return Convert.ToHexStringLower(Hash);
     }
@@ -63,25 +63,25 @@ public sealed class FileDownloader
     /// Each digest that is given must match.
     /// </remarks>
     public static async Task<bool> MatchesAsync(
-        string Path0, long ExpectedSize, string? ExpectedMd5,
+        string FilePath, long ExpectedSize, string? ExpectedMd5,
         string? ExpectedSha256, CancellationToken Cancel)
     {
         // A negative ExpectedSize means unknown. The cheap size check runs before any hashing.
         // With size unknown and both digests null, any file matches.
-        if(ExpectedSize >= 0 && new FileInfo(Path0).Length != ExpectedSize)
+        if(ExpectedSize >= 0 && new FileInfo(FilePath).Length != ExpectedSize)
         {
             return false;
         }
 
         if(ExpectedMd5 is not null &&
-            !string.Equals(await Md5OfAsync(Path0, Cancel), ExpectedMd5,
+            !string.Equals(await Md5OfAsync(FilePath, Cancel), ExpectedMd5,
                 StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
 
         return ExpectedSha256 is null ||
-            string.Equals(await Sha256OfAsync(Path0, Cancel), ExpectedSha256,
+            string.Equals(await Sha256OfAsync(FilePath, Cancel), ExpectedSha256,
                 StringComparison.OrdinalIgnoreCase);
     }
 
@@ -125,8 +125,8 @@ public sealed class FileDownloader
     /// <summary>
     /// Sharing write and delete lets hashing run while others still hold the file open.
     /// </summary>
-    private static FileStream OpenForHash(string Path0)
-        => new(Path0, FileMode.Open, FileAccess.Read,
+    private static FileStream OpenForHash(string FilePath)
+        => new(FilePath, FileMode.Open, FileAccess.Read,
             FileShare.Read | FileShare.Write | FileShare.Delete,
             81920, FileOptions.SequentialScan | FileOptions.Asynchronous);
 

@@ -79,16 +79,16 @@ public sealed class InstallStateStore(BootstrapperPaths Paths)
         }
     }
 
-    /// <summary>Writes <paramref name="Content"/> to <paramref name="Path0"/> via a same-directory temp.</summary>
-    public static void WriteAtomic(string Path0, byte[] Content)
+    /// <summary>Writes <paramref name="Content"/> to <paramref name="FilePath"/> via a same-directory temp.</summary>
+    public static void WriteAtomic(string FilePath, byte[] Content)
     {
         // The target folder is created if missing.
-        Directory.CreateDirectory(Path.GetDirectoryName(Path0)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
         // The temp file sits beside the target, on the same volume, so the final move is a rename
         // rather than a copy. Readers see either the old or the new whole file. Example name:
         // state.json.3f9a1c2b.tmp.
-        var temp = $"{Path0}.{Guid.NewGuid().ToString("N")[..8]}.tmp";
+        var temp = $"{FilePath}.{Guid.NewGuid().ToString("N")[..8]}.tmp";
         File.WriteAllBytes(temp, Content);
-        File.Move(temp, Path0, overwrite: true);
+        File.Move(temp, FilePath, overwrite: true);
     }
 }

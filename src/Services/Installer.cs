@@ -42,13 +42,13 @@ public sealed class Installer(BootstrapperPaths Paths, IAppProcessProbe Probe)
         var backupRoot = Path.Combine(Paths.RollbackDirectory, Operation);
         // Materialised with ToList so HadOriginal is captured once, before any file moves. A lazy
         // query would re-check File.Exists on every enumeration and see the already replaced tree.
-        var entries = Files.Select(File0 =>
+        var entries = Files.Select(entry =>
         {
-            var target = SafePath.Resolve(Paths.AppDirectory, File0.Path);
+            var target = SafePath.Resolve(Paths.AppDirectory, entry.Path);
             return new JournalEntry(
-                File0.Path,
+                entry.Path,
                 File.Exists(target),
-                Path.Combine(backupRoot, File0.Path.Replace('/', Path.DirectorySeparatorChar)));
+                Path.Combine(backupRoot, entry.Path.Replace('/', Path.DirectorySeparatorChar)));
         }).ToList();
 
         var journal = new InstallJournal(Operation, entries);
@@ -223,13 +223,13 @@ public sealed class Installer(BootstrapperPaths Paths, IAppProcessProbe Probe)
         }
     }
 
-    internal static void TryDelete(string Directory0)
+    internal static void TryDelete(string Folder)
     {
         try
         {
-            if (Directory.Exists(Directory0))
+            if (Directory.Exists(Folder))
             {
-                Directory.Delete(Directory0, recursive: true);
+                Directory.Delete(Folder, recursive: true);
             }
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)

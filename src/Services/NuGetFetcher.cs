@@ -69,16 +69,16 @@ public sealed class NuGetFetcher
 
         using (Archive)
         {
-            foreach ((FileEntry File0, string Destination) in Entries)
+            foreach ((FileEntry Entry, string Destination) in Entries)
             {
-                var Entry = Archive.GetEntry(File0.PackagePath) ?? throw new UpdateException("E-NUPKG", $"'{File0.PackagePath}' is not inside its NuGet package.");
+                var Member = Archive.GetEntry(Entry.PackagePath) ?? throw new UpdateException("E-NUPKG", $"'{Entry.PackagePath}' is not inside its NuGet package.");
                 Directory.CreateDirectory(Path.GetDirectoryName(Destination)!);
                 // Data goes to a sibling .part file and is moved into place only after the full
                 // length was read, so Destination never holds a partial member.
                 string Part = Destination + ".part";
                 using IncrementalHash Hash = IncrementalHash.CreateHash(HashAlgorithmName.MD5);
                 long Total = 0;
-                await using (System.IO.Stream Source = Entry.Open())
+                await using (System.IO.Stream Source = Member.Open())
                 await using (System.IO.FileStream Target = new(Part, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
                 {
                     byte[] Buffer = new byte[81920];
@@ -86,27 +86,27 @@ public sealed class NuGetFetcher
                     while ((Read = await Source.ReadAsync(Buffer, Cancel)) > 0)
                     {
                         Total += Read;
-                        // Entry.Length is the uncompressed size from the archive directory;
+                        // Member.Length is the uncompressed size from the archive directory;
                         // stopping as soon as it is exceeded bounds how much a malformed entry can
                         // write.
-                        if (Total > Entry.Length)
-                            throw new UpdateException("E-NUPKG", $"'{File0.Path}' is larger than its package entry says.");
+                        if (Total > Member.Length)
+                            throw new UpdateException("E-NUPKG", $"'{Entry.Path}' is larger than its package entry says.");
                         Hash.AppendData(Buffer, 0, Read);
                         await Target.WriteAsync(Buffer.AsMemory(0, Read), Cancel);
                     }
                 }
                 // Fewer bytes than declared means the entry was truncated, and the partial file is
                 // removed before failing.
-                if (Total != Entry.Length)
+                if (Total != Member.Length)
                 {
                     File.Delete(Part);
-                    throw new UpdateException("E-NUPKG", $"'{File0.Path}' could not be read completely from its package.");
+                    throw new UpdateException("E-NUPKG", $"'{Entry.Path}' could not be read completely from its package.");
                 }
                 // Overwrite replaces a member left by an earlier run in the same staging
                 // directory.
                 File.Move(Part, Destination, overwrite: true);
                 // The recorded hash and length describe exactly the bytes now at Destination.
-                Result[File0.Path] = new LocalFile(Convert.ToHexStringLower(Hash.GetHashAndReset()), Total);
+                Result[Entry.Path] = new LocalFile(Convert.ToHexStringLower(Hash.GetHashAndReset()), Total);
             }
         }
 

@@ -29,7 +29,7 @@ public sealed class RuntimeDetector : IRuntimeDetector
 
         string Shared = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "dotnet", "shared", "Microsoft.WindowsDesktop.App");
         // Directory names are runtime versions such as 8.0.11, whose major is 8.
-        return Directory.Exists(Shared) && Directory.EnumerateDirectories(Shared).Any(Path0 => RuntimeDetector.MajorOf(Path.GetFileName(Path0)) >= MinimumMajor);
+        return Directory.Exists(Shared) && Directory.EnumerateDirectories(Shared).Any(Folder => RuntimeDetector.MajorOf(Path.GetFileName(Folder)) >= MinimumMajor);
     }
 
     /// <summary>

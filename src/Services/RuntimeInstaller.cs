@@ -90,12 +90,12 @@ public sealed class RuntimeInstaller
     }
 
     /// <summary>Confirms a valid Authenticode signature with a Microsoft publisher chain on the installer.</summary>
-    public static bool IsMicrosoftSigned(string Path0)
+    public static bool IsMicrosoftSigned(string FilePath)
     {
         try
         {
-            using FileStream Stream = File.OpenRead(Path0);
-            using X509Certificate2 Certificate = new(X509Certificate2.CreateFromSignedFile(Path0));
+            using FileStream Stream = File.OpenRead(FilePath);
+            using X509Certificate2 Certificate = new(X509Certificate2.CreateFromSignedFile(FilePath));
             using X509Chain Chain = new();
             // Revocation is not queried, so building the chain needs no revocation server.
             Chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;

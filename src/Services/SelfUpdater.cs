@@ -16,12 +16,12 @@ public sealed record SelfUpdateResult(bool Success, string Message);
 public sealed class SelfUpdater
 {
     private IProcessLauncher Starter;
-    private readonly TimeSpan Timeout0;
+    private readonly TimeSpan HandoffTimeout;
 
     public SelfUpdater(IProcessLauncher Launcher, TimeSpan? HandoffTimeout = null)
     {
         Starter = Launcher;
-        Timeout0 = HandoffTimeout ?? TimeSpan.FromSeconds(15);
+        this.HandoffTimeout = HandoffTimeout ?? TimeSpan.FromSeconds(15);
     }
 
     public static readonly string[] AllowedSwitches = ["--after-update", "--op", "--parent", "--expect"];
@@ -71,7 +71,7 @@ public sealed class SelfUpdater
         if (!SelfUpdater.IsValidOperation(Operation))
             return new SelfUpdateResult(false, "The update operation id is invalid.");
 
-        string Directory0 = Path.GetDirectoryName(CurrentExecutable)!;
+        string Folder = Path.GetDirectoryName(CurrentExecutable)!;
         // For example tool.exe.a1b2c3.old, which the pattern in CleanupOld matches.
         string FreedName = CurrentExecutable + "." + Operation + ".old";
         try
@@ -106,8 +106,8 @@ public sealed class SelfUpdater
             // happens before WaitOne is not lost.
             using var Handoff = new EventWaitHandle(initialState: false, EventResetMode.ManualReset, HandoffName(Operation));
             // The child receives this process id to wait on and the version it must report.
-            Replacement = Starter.Start(CurrentExecutable, $"--after-update --op {Operation} --parent {Environment.ProcessId} --expect {TargetVersion}" + (string.IsNullOrWhiteSpace(ExtraArguments) ? string.Empty : " " + ExtraArguments.Trim()), Directory0, UseShellExecute: false);
-            if (!Handoff.WaitOne(Timeout0))
+            Replacement = Starter.Start(CurrentExecutable, $"--after-update --op {Operation} --parent {Environment.ProcessId} --expect {TargetVersion}" + (string.IsNullOrWhiteSpace(ExtraArguments) ? string.Empty : " " + ExtraArguments.Trim()), Folder, UseShellExecute: false);
+            if (!Handoff.WaitOne(HandoffTimeout))
             {
                 AppLog.Error("The new bootstrapper did not confirm the handoff in time");
                 // The child is killed and given up to 5 seconds to exit so its image file is no
@@ -175,13 +175,13 @@ public sealed class SelfUpdater
     /// <summary>Removes freed-old executables left behind by earlier self-updates.</summary>
     public static void CleanupOld(string CurrentExecutable)
     {
-        string? Directory0 = Path.GetDirectoryName(CurrentExecutable);
-        if (Directory0 is null || !Directory.Exists(Directory0))
+        string? Folder = Path.GetDirectoryName(CurrentExecutable);
+        if (Folder is null || !Directory.Exists(Folder))
             return;
 
         // This matches copies from every earlier operation, not only this one. Files still in use
         // are skipped and retried on a later call.
-        foreach (string Old in Directory.EnumerateFiles(Directory0, Path.GetFileName(CurrentExecutable) + ".*.old"))
+        foreach (string Old in Directory.EnumerateFiles(Folder, Path.GetFileName(CurrentExecutable) + ".*.old"))
         {
             try
             {

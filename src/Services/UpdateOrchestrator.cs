@@ -80,9 +80,9 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
             await InstallRuntimeAsync(Progress, Runtime, Staging, Cancel);
 
         IntegrityReport Integrity = await Options.Integrity.CheckAsync(Options.Paths.AppDirectory, Manifest.Files,
-            (File0, Token) => File0.Package is null
-                ? Options.Fetcher.Cdn.HeadAsync(Options.Fetcher.Endpoints.AppFileUrl(Manifest.Version, File0.Path), Token)
-                : Task.FromResult(Recorded(Previous, File0)!),
+            (Entry, Token) => Entry.Package is null
+                ? Options.Fetcher.Cdn.HeadAsync(Options.Fetcher.Endpoints.AppFileUrl(Manifest.Version, Entry.Path), Token)
+                : Task.FromResult(Recorded(Previous, Entry)!),
             new Relay<(int Done, int Total, string Path)>(Step => Report(Progress, BootstrapperStage.Integrity, "Checking file integrity",
                 "Comparing installed files with the expected hashes.", Step.Done * 100.0 / Step.Total, "Verifying file",
                 $"Verified {Step.Done} of {Step.Total}", Step.Path)),
@@ -92,8 +92,8 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
             Fetch.Count == 0 ? "All files are intact." : $"{Fetch.Count} files will be downloaded.",
             100, "Verification complete", $"Verified {Manifest.Files.Count} of {Manifest.Files.Count} · {Fetch.Count} need fetching");
 
-        List<(PackageEntry Package, List<FileEntry> Members)> Needed = [.. Fetch.Where(File0 => File0.Package is not null)
-            .GroupBy(File0 => File0.Package!, StringComparer.OrdinalIgnoreCase)
+        List<(PackageEntry Package, List<FileEntry> Members)> Needed = [.. Fetch.Where(Entry => Entry.Package is not null)
+            .GroupBy(Entry => Entry.Package!, StringComparer.OrdinalIgnoreCase)
             .Select(Group => (Manifest.Packages!.First(Package => string.Equals(NuGetFetcher.KeyOf(Package), Group.Key, StringComparison.OrdinalIgnoreCase)), Group.ToList()))];
         await DownloadAsync(Progress, Manifest, Fetch, Needed, Integrity, Staging, Cancel);
 
@@ -105,9 +105,9 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
             {
                 Report(Progress, BootstrapperStage.Installing, "Installing updates", "Extracting files from their packages.", null,
                     "Extracting package", $"{Package.Id} {Package.Version} · {Members.Count} files", NuGetFetcher.KeyOf(Package));
-                foreach ((string Path0, LocalFile Found) in await NuGetFetcher.ExtractAsync(NuGetFetcher.PackageFile(Staging, Package),
+                foreach ((string RelativePath, LocalFile Found) in await NuGetFetcher.ExtractAsync(NuGetFetcher.PackageFile(Staging, Package),
                     [.. Members.Select(Member => (Member, Installer.StageFile(Staging, Member.Path)))], Cancel))
-                    Extracted[Path0] = Found;
+                    Extracted[RelativePath] = Found;
             }
 
             await WaitForAppToCloseAsync(Progress, Manifest, Cancel);
@@ -122,18 +122,18 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
         await LaunchAsync(Progress, Manifest.Executable, Applied, Operation, Cancel);
 
         List<string> Orphans = Previous is null ? [] : [.. Previous.Files.Keys
-            .Where(Path0 => !Manifest.Files.Any(File0 => string.Equals(File0.Path, Path0, StringComparison.OrdinalIgnoreCase)))];
+            .Where(RelativePath => !Manifest.Files.Any(Entry => string.Equals(Entry.Path, RelativePath, StringComparison.OrdinalIgnoreCase)))];
         Options.Installer.Commit(Operation, Orphans);
 
         Dictionary<string, FileRecord> Records = new(StringComparer.OrdinalIgnoreCase);
-        foreach (FileEntry File0 in Manifest.Files)
+        foreach (FileEntry Entry in Manifest.Files)
         {
             // Extracted members as extracted, files that were valid as found, fetched files as the CDN described them.
-            RemoteInfo Expected = Integrity.Expected[File0.Path];
-            LocalFile Known = Extracted.TryGetValue(File0.Path, out LocalFile? Member) ? Member
-                : Integrity.Local.TryGetValue(File0.Path, out LocalFile? Found) && !Fetch.Contains(File0) ? Found
+            RemoteInfo Expected = Integrity.Expected[Entry.Path];
+            LocalFile Known = Extracted.TryGetValue(Entry.Path, out LocalFile? Member) ? Member
+                : Integrity.Local.TryGetValue(Entry.Path, out LocalFile? Found) && !Fetch.Contains(Entry) ? Found
                 : new LocalFile(Expected.Md5 ?? string.Empty, Expected.Length);
-            Records[File0.Path] = new FileRecord(Known.Md5, Known.Length, File0.Package);
+            Records[Entry.Path] = new FileRecord(Known.Md5, Known.Length, Entry.Package);
         }
 
         InstallState State = new(Manifest.Version, Manifest.Executable, Options.CurrentVersionText, Channel, Records, DateTimeOffset.UtcNow);
@@ -267,12 +267,12 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
     private async Task DownloadAsync(IProgress<BootstrapperSnapshot> Progress, UpdateManifest Manifest, IReadOnlyList<FileEntry> Fetch,
         List<(PackageEntry Package, List<FileEntry> Members)> Needed, IntegrityReport Integrity, string Staging, CancellationToken Cancel)
     {
-        List<FileEntry> Plain = [.. Fetch.Where(File0 => File0.Package is null)];
-        List<(string Name, long Size, Func<IProgress<DownloadProgress>, Task> Start)> Downloads = [.. Plain.Select(File0 =>
+        List<FileEntry> Plain = [.. Fetch.Where(Entry => Entry.Package is null)];
+        List<(string Name, long Size, Func<IProgress<DownloadProgress>, Task> Start)> Downloads = [.. Plain.Select(Entry =>
         {
-            RemoteInfo Expected = Integrity.Expected[File0.Path];
-            return (File0.Path, Expected.Length, (Func<IProgress<DownloadProgress>, Task>)(Relay => Options.Downloader.DownloadAsync(
-                Options.Fetcher.Endpoints.AppFileUrl(Manifest.Version, File0.Path), Installer.StageFile(Staging, File0.Path),
+            RemoteInfo Expected = Integrity.Expected[Entry.Path];
+            return (Entry.Path, Expected.Length, (Func<IProgress<DownloadProgress>, Task>)(Relay => Options.Downloader.DownloadAsync(
+                Options.Fetcher.Endpoints.AppFileUrl(Manifest.Version, Entry.Path), Installer.StageFile(Staging, Entry.Path),
                 Expected.Length, Expected.Md5, null, Relay, Cancel)));
         })];
         foreach ((PackageEntry Package, _) in Needed)
@@ -313,10 +313,10 @@ public sealed class UpdateOrchestrator(OrchestratorOptions Options) : IBootstrap
     private static double Percent(long Done, long Total) => Total > 0 ? Math.Min(100, Done * 100.0 / Total) : 100;
 
     private void Report(IProgress<BootstrapperSnapshot> Progress, BootstrapperStage Next, string Title, string Description,
-        double? Percent, string Operation, string Footer, string? File0 = null, double? Speed = null)
+        double? Percent, string Operation, string Footer, string? CurrentFile = null, double? Speed = null)
     {
         Stage = Next;
-        Progress.Report(new(Next, Title, Description, Percent, Operation, Footer, BootstrapperOutcome.Running, File0, Speed,
+        Progress.Report(new(Next, Title, Description, Percent, Operation, Footer, BootstrapperOutcome.Running, CurrentFile, Speed,
             CurrentVersion: CurrentVersion, TargetVersion: TargetVersion));
     }
 }

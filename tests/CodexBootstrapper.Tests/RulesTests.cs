@@ -148,12 +148,12 @@ public sealed class RulesTests
         FileEntry[] Files = [new("good"), new("bad"), new("missing"), new("unknown")];
 
         IntegrityReport Report = await new IntegrityChecker().CheckAsync(Root, Files,
-            (File0, _) => Task.FromResult(File0.Path == "unknown" ? null! : new RemoteInfo(IntegrityChecker.Md5Of("good"u8.ToArray()), 4)),
+            (Entry, _) => Task.FromResult(Entry.Path == "unknown" ? null! : new RemoteInfo(IntegrityChecker.Md5Of("good"u8.ToArray()), 4)),
             null, CancellationToken.None);
 
-        Assert.Equal(["good"], Report.Valid.Select(File0 => File0.Path));
-        Assert.Equal(["missing"], Report.Missing.Select(File0 => File0.Path));
-        Assert.Equal(["bad", "unknown"], Report.Damaged.Select(File0 => File0.Path).Order());
+        Assert.Equal(["good"], Report.Valid.Select(Entry => Entry.Path));
+        Assert.Equal(["missing"], Report.Missing.Select(Entry => Entry.Path));
+        Assert.Equal(["bad", "unknown"], Report.Damaged.Select(Entry => Entry.Path).Order());
         Assert.False(Report.IsClean);
     }
 

@@ -22,7 +22,7 @@ public sealed class RuntimeTests
         OrchestratorOptions Options = Local.Wire(Cdn, Runtime: new RuntimeAnswer(Present));
         return Options with
         {
-            RuntimeInstaller = new RuntimeInstaller(Options.Downloader, Setup, Path0 => { Checked.Add(File.ReadAllText(Path0)); return Signed; })
+            RuntimeInstaller = new RuntimeInstaller(Options.Downloader, Setup, FilePath => { Checked.Add(File.ReadAllText(FilePath)); return Signed; })
         };
     }
 

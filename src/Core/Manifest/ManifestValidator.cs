@@ -41,15 +41,15 @@ public static class ManifestValidator
 
         IReadOnlyList<FileEntry> Files = Manifest.Files ?? [];
         HashSet<string> Seen = new(StringComparer.OrdinalIgnoreCase);
-        foreach (FileEntry File0 in Files)
+        foreach (FileEntry Entry in Files)
         {
-            if (File0 is null || !SafePath.IsSafeRelative(File0.Path))
-                throw new ManifestException($"The manifest lists an unsafe path '{File0?.Path}'.");
-            if (!Seen.Add(File0.Path))
-                throw new ManifestException($"The manifest lists '{File0.Path}' twice.");
-            if (File0.Package is not null && (string.IsNullOrWhiteSpace(File0.PackagePath)
-                || !Packages.Any(Package => string.Equals(NuGetFetcher.KeyOf(Package), File0.Package, StringComparison.OrdinalIgnoreCase))))
-                throw new ManifestException($"'{File0.Path}' comes from a package the manifest does not list.");
+            if (Entry is null || !SafePath.IsSafeRelative(Entry.Path))
+                throw new ManifestException($"The manifest lists an unsafe path '{Entry?.Path}'.");
+            if (!Seen.Add(Entry.Path))
+                throw new ManifestException($"The manifest lists '{Entry.Path}' twice.");
+            if (Entry.Package is not null && (string.IsNullOrWhiteSpace(Entry.PackagePath)
+                || !Packages.Any(Package => string.Equals(NuGetFetcher.KeyOf(Package), Entry.Package, StringComparison.OrdinalIgnoreCase))))
+                throw new ManifestException($"'{Entry.Path}' comes from a package the manifest does not list.");
         }
 
         if (!Seen.Contains(Manifest.Executable))
