@@ -13,11 +13,11 @@ using dotnet_codex_bootstrapper.Infrastructure;
 /// </summary>
 public sealed class NuGetFetcher
 {
-    private FileDownloader Loader;
+    private FileDownloader Downloader;
 
     public NuGetFetcher(FileDownloader Downloader)
     {
-        Loader = Downloader;
+        this.Downloader = Downloader;
     }
 
     /// <summary>Where a package is staged inside the download transaction.</summary>
@@ -40,7 +40,7 @@ public sealed class NuGetFetcher
         // The whole file name is lower-cased to match the lowercase layout of the global packages
         // folder, so two packages differing only in case stage to the same file.
         string Destination = NuGetFetcher.PackageFile(StagingDirectory, Package);
-        return Loader.DownloadAsync(Endpoints.NuGetPackageUrl(Package.Id, Package.Version), Destination, Size, null, Package.Sha256, Progress, Cancel);
+        return Downloader.DownloadAsync(Endpoints.NuGetPackageUrl(Package.Id, Package.Version), Destination, Size, null, Package.Sha256, Progress, Cancel);
     }
 
     /// <summary>

@@ -10,13 +10,13 @@ using dotnet_codex_bootstrapper.Infrastructure;
 /// </summary>
 public sealed class RuntimeInstaller
 {
-    private FileDownloader Loader;
+    private FileDownloader Downloader;
     private IProcessLauncher Starter;
     private readonly Func<string, bool> Signer;
 
     public RuntimeInstaller(FileDownloader Downloader, IProcessLauncher Launcher, Func<string, bool>? SignerCheck = null)
     {
-        Loader = Downloader;
+        this.Downloader = Downloader;
         Starter = Launcher;
         Signer = SignerCheck ?? IsMicrosoftSigned;
     }
@@ -34,7 +34,7 @@ public sealed class RuntimeInstaller
     public async Task<string> DownloadAsync(RuntimeEntry Runtime, string StagingDirectory, long Size, IProgress<DownloadProgress> Progress, CancellationToken Cancel)
     {
         string Installer = InstallerPath(StagingDirectory);
-        await Loader.DownloadAsync(new Uri(Runtime.InstallerUrl), Installer, Size, null, Runtime.Sha256, Progress, Cancel);
+        await Downloader.DownloadAsync(new Uri(Runtime.InstallerUrl), Installer, Size, null, Runtime.Sha256, Progress, Cancel);
         // The signature is checked after the download's checksum verification. A rejected
         // installer is deleted so it cannot be run later from staging.
         if (!Signer!(Installer))
