@@ -1,3 +1,4 @@
+using dotnet_codex_bootstrapper.Core.Versioning;
 using dotnet_codex_bootstrapper.Services;
 
 namespace dotnet_codex_bootstrapper.Features.Bootstrapping.Demo;
@@ -24,9 +25,9 @@ public sealed class DemoBootstrapperFlow : IBootstrapperFlow
         this.Wait = Wait ?? (Cancel => Task.Delay(TickMilliseconds, Cancel));
     }
 
-    private string CurrentVersion => Scenario.BootstrapperUpdate ? "1.4.2-stable.20261024" : "4.4.0-stable.20260907";
+    private string CurrentVersion => Scenario.BootstrapperUpdate ? DemoVersions.Bootstrapper : DemoVersions.Application;
 
-    private string TargetVersion => Scenario.BootstrapperUpdate ? "1.5.0-stable.20261101" : "4.5.0-stable.20261101";
+    private string TargetVersion => Scenario.BootstrapperUpdate ? DemoVersions.BootstrapperTarget : DemoVersions.ApplicationTarget;
 
     public async Task RunAsync(IProgress<BootstrapperSnapshot> Progress, CancellationToken Cancel)
     {
@@ -86,7 +87,7 @@ public sealed class DemoBootstrapperFlow : IBootstrapperFlow
             null,
             null,
             null,
-            "1.4.2-stable.20261024"));
+            DemoVersions.Bootstrapper));
         // With the default wait, 12 ticks take about 600 ms.
         await Tick(12, Cancel);
 
@@ -104,8 +105,8 @@ public sealed class DemoBootstrapperFlow : IBootstrapperFlow
             null,
             null,
             null,
-            "1.4.2-stable.20261024",
-            Scenario.BootstrapperUpdate ? "1.5.0-stable.20261101" : null));
+            DemoVersions.Bootstrapper,
+            Scenario.BootstrapperUpdate ? DemoVersions.BootstrapperTarget : null));
         await Tick(12, Cancel);
     }
 
@@ -144,7 +145,7 @@ public sealed class DemoBootstrapperFlow : IBootstrapperFlow
                 $"Verified {Index + 1} of {Files.Count} · {Repairs.Count} need repair",
                 BootstrapperOutcome.Running,
                 Files[Index],
-                CurrentVersion: "4.4.0-stable.20260907"));
+                CurrentVersion: DemoVersions.Application));
         }
 
         Progress.Report(new(
@@ -155,7 +156,7 @@ public sealed class DemoBootstrapperFlow : IBootstrapperFlow
             "Verification complete",
             $"Verified {Files.Count} of {Files.Count} · {Repairs.Count} need repair",
             BootstrapperOutcome.Running,
-            CurrentVersion: "4.4.0-stable.20260907"));
+            CurrentVersion: DemoVersions.Application));
         await Tick(8, Cancel);
         return Repairs;
     }
