@@ -26,7 +26,7 @@ public partial class App : Application
     // Logging starts before the fatal handler attaches, so startup crashes are logged.
     AppLog.Initialize([Paths.LogDirectory, Path.Combine(Path.GetTempPath(), "CodexBootstrapper", "logs")], BootstrapperVersion.Display, Channels.NameOf(Options.Channel));
     FatalErrorHandler.Attach(this);
-    AccentTheme.Apply(AccentTheme.ReadStored("Software\\Codex\\UI"));
+    AccentTheme.Apply(AccentTheme.ReadStored(AccentTheme.RegistryPath));
 
     AppLog.Information("Bootstrapper {Version} started (channel {Channel}, demo {Demo})", BootstrapperVersion.Display, Channels.NameOf(Options.Channel), Options.Demo);
 
