@@ -22,8 +22,8 @@ public sealed record IntegrityReport(IReadOnlyList<FileEntry> Valid,
 public sealed class IntegrityChecker
 {
     /// <summary>
-    /// Сверяет файлы на диске с ожидаемыми размерами и контрольными суммами,
-    /// по шесть файлов параллельно.
+    /// Compares the files on disk with their expected sizes and checksums,
+    /// six files at a time.
     /// </summary>
     public async Task<IntegrityReport> CheckAsync(string AppDirectory, IReadOnlyList<FileEntry> Files,
         ExpectedLookup Lookup, IProgress<(int Done, int Total, string Path)>? Progress,
@@ -67,7 +67,7 @@ public sealed class IntegrityChecker
                         Bucket = Damaged;
                 }
             }
-            // Файл, который не удалось прочитать, считается битым.
+            // A file that cannot be read counts as damaged.
             catch (Exception Problem) when (Problem is IOException or UnauthorizedAccessException)
             {
                 Bucket = Damaged;
@@ -98,7 +98,7 @@ public sealed class IntegrityChecker
     }
 
     /// <summary>
-    /// Контрольная сумма массива байт в виде строчной шестнадцатеричной строки.
+    /// The MD5 of a byte array as a lower-case hex string.
     /// </summary>
     public static string Md5Of(byte[] Data) => Convert.ToHexStringLower(MD5.HashData(Data));
 }

@@ -9,7 +9,7 @@ public sealed class ManifestFetcher
     private readonly CdnClient Client;
 
     /// <summary>
-    /// Верхний предел размера скачиваемого манифеста.
+    /// The largest manifest download accepted.
     /// </summary>
     public const int MaxManifestBytes = 4 * 1024 * 1024;
 
@@ -24,14 +24,14 @@ public sealed class ManifestFetcher
         return new FetchedManifest(ManifestValidator.ParseAndValidate(Bytes, Channel), Bytes);
     }
 
-    /// <summary>Эндпоинты клиента, которым загружается манифест.</summary>
+    /// <summary>The endpoints of the client that downloads the manifest.</summary>
     public CdnEndpoints Endpoints => Client.Endpoints;
 
     /// <summary>
-    /// Клиент CDN, которым загружается манифест.
+    /// The CDN client that downloads the manifest.
     /// </summary>
     public CdnClient Cdn => Client;
 }
 
-/// <summary>Скачанный манифест вместе с сырыми байтами.</summary>
+/// <summary>A downloaded manifest together with its raw bytes.</summary>
 public sealed record FetchedManifest(UpdateManifest Manifest, byte[] Bytes);

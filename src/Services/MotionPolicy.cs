@@ -3,11 +3,11 @@ using System.Windows;
 namespace dotnet_codex_bootstrapper.Services;
 
 /// <summary>
-/// Решение об анимациях: явное переопределение или системная настройка.
+/// Decides whether animations run: an explicit override or the system setting.
 /// </summary>
 public static class MotionPolicy
 {
-    /// <summary>Переопределение системной настройки анимаций.</summary>
+    /// <summary>Overrides the system animation setting.</summary>
     public static bool? Override { get; set; }
 
     /// <summary>
@@ -21,7 +21,7 @@ public static class MotionPolicy
 
     private const uint SPI_GETCLIENTAREAANIMATION = 0x1042;
 
-    /// <summary>Системная настройка читается заново: пользователь вправе переключить её на ходу.</summary>
+    /// <summary>The system setting is read afresh, since the user may switch it at any time.</summary>
     private static bool SystemAnimationsEnabled()
     {
         try
@@ -33,14 +33,14 @@ public static class MotionPolicy
         }
         catch (Exception)
         {
-            // При сбое вызова берётся значение, которое сообщает WPF.
+            // If the call fails, the value WPF reports is used.
         }
         return SystemParameters.ClientAreaAnimation;
     }
 }
 
 /// <summary>
-/// Длительности анимаций: при выключенных анимациях они равны нулю.
+/// Animation durations, which are zero while animations are off.
 /// </summary>
 public static class MotionDurations
 {
