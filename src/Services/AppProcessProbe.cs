@@ -14,7 +14,7 @@ public sealed class AppProcessProbe : IAppProcessProbe
 	{
 		// Matches on name first, then on the full path, so a program with the same name elsewhere
 		// does not count.
-		foreach(var P in System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(ExecutablePath)))
+		foreach(var P in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(ExecutablePath)))
 		{
 			using(P)
 			{

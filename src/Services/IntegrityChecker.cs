@@ -90,8 +90,8 @@ public sealed class IntegrityChecker
 
         // At most six files run at once. Cancel stops new checks from starting and surfaces as
         // OperationCanceledException.
-        await System.Threading.Tasks.Parallel.ForEachAsync(Files,
-            new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 6, CancellationToken = Cancel },
+        await Parallel.ForEachAsync(Files,
+            new ParallelOptions { MaxDegreeOfParallelism = 6, CancellationToken = Cancel },
             Check);
 
         return new IntegrityReport(Valid, Missing, Damaged, Expected, Local);

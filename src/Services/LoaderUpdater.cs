@@ -86,7 +86,7 @@ public sealed class LoaderUpdater
 
     public void RemoveOld(string KeepVersion, string KeepMd5)
     {
-        string BinDirectory = System.IO.Path.Combine(Paths.AppDirectory, "bin");
+        string BinDirectory = Path.Combine(Paths.AppDirectory, "bin");
         if (!Directory.Exists(BinDirectory))
             return;
 
@@ -98,15 +98,15 @@ public sealed class LoaderUpdater
                 // A folder is touched only if it has at least one file, no subfolders, and nothing
                 // but loader-named files. Any other folder under bin is left as is.
                 if (Files.Length == 0 || Directory.GetDirectories(Folder).Length > 0
-                    || !Files.All(Item => LoaderFileName.IsMatch(System.IO.Path.GetFileName(Item))))
+                    || !Files.All(Item => LoaderFileName.IsMatch(Path.GetFileName(Item))))
                     continue;
 
-                bool IsCurrent = string.Equals(System.IO.Path.GetFileName(Folder), KeepVersion, StringComparison.OrdinalIgnoreCase);
+                bool IsCurrent = string.Equals(Path.GetFileName(Folder), KeepVersion, StringComparison.OrdinalIgnoreCase);
                 foreach (string Item in Files)
                 {
                     // In the folder named KeepVersion, only the file named KeepMd5 plus ".exe" is
                     // kept. Every other loader there is deleted.
-                    if (IsCurrent && string.Equals(System.IO.Path.GetFileName(Item), KeepMd5 + ".exe", StringComparison.OrdinalIgnoreCase))
+                    if (IsCurrent && string.Equals(Path.GetFileName(Item), KeepMd5 + ".exe", StringComparison.OrdinalIgnoreCase))
                         continue;
 
                     File.Delete(Item);

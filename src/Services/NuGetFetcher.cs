@@ -39,7 +39,7 @@ public sealed class NuGetFetcher
     {
         // The whole file name is lower-cased to match the lowercase layout of the global packages
         // folder, so two packages differing only in case stage to the same file.
-        string Destination = NuGetFetcher.PackageFile(StagingDirectory, Package);
+        string Destination = PackageFile(StagingDirectory, Package);
         return Downloader.DownloadAsync(Endpoints.NuGetPackageUrl(Package.Id, Package.Version), Destination, Size, null, Package.Sha256, Progress, Cancel);
     }
 
@@ -78,8 +78,8 @@ public sealed class NuGetFetcher
                 string Part = Destination + ".part";
                 using IncrementalHash Hash = IncrementalHash.CreateHash(HashAlgorithmName.MD5);
                 long Total = 0;
-                await using (System.IO.Stream Source = Member.Open())
-                await using (System.IO.FileStream Target = new(Part, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
+                await using (Stream Source = Member.Open())
+                await using (FileStream Target = new(Part, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
                 {
                     byte[] Buffer = new byte[81920];
                     int Read;

@@ -18,7 +18,7 @@ public sealed class RuntimeDetector : IRuntimeDetector
             using RegistryKey? Key = Root.OpenSubKey(@"SOFTWARE\dotnet\Setup\InstalledVersions\x64\sharedfx\Microsoft.WindowsDesktop.App");
             // Value names under this key are version strings, and any one at or above the minimum
             // counts. A missing key or no match falls through to the disk check.
-            if (Key is not null && Key.GetValueNames().Any(Name => RuntimeDetector.MajorOf(Name) >= MinimumMajor))
+            if (Key is not null && Key.GetValueNames().Any(Name => MajorOf(Name) >= MinimumMajor))
                 return true;
         }
         catch (Exception Error) when (Error is System.Security.SecurityException or UnauthorizedAccessException or IOException)
@@ -29,7 +29,7 @@ public sealed class RuntimeDetector : IRuntimeDetector
 
         string Shared = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "dotnet", "shared", "Microsoft.WindowsDesktop.App");
         // Directory names are runtime versions such as 8.0.11, whose major is 8.
-        return Directory.Exists(Shared) && Directory.EnumerateDirectories(Shared).Any(Folder => RuntimeDetector.MajorOf(Path.GetFileName(Folder)) >= MinimumMajor);
+        return Directory.Exists(Shared) && Directory.EnumerateDirectories(Shared).Any(Folder => MajorOf(Path.GetFileName(Folder)) >= MinimumMajor);
     }
 
     /// <summary>

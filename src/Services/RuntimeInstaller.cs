@@ -37,7 +37,7 @@ public sealed class RuntimeInstaller
         await Downloader.DownloadAsync(new Uri(Runtime.InstallerUrl), Installer, Size, null, Runtime.Sha256, Progress, Cancel);
         // The signature is checked after the download's checksum verification. A rejected
         // installer is deleted so it cannot be run later from staging.
-        if (!Signer!(Installer))
+        if (!Signer(Installer))
         {
             File.Delete(Installer);
             throw new UpdateException("E-RUNTIME", "The .NET runtime installer is not signed by Microsoft.");

@@ -68,7 +68,7 @@ public sealed class SelfUpdater
     /// </summary>
     public SelfUpdateResult ReplaceAndRestart(string CurrentExecutable, string StagedExecutable, string TargetVersion, string Operation, string ExtraArguments = "")
     {
-        if (!SelfUpdater.IsValidOperation(Operation))
+        if (!IsValidOperation(Operation))
             return new SelfUpdateResult(false, "The update operation id is invalid.");
 
         string Folder = Path.GetDirectoryName(CurrentExecutable)!;
@@ -141,7 +141,7 @@ public sealed class SelfUpdater
     /// </summary>
     public static bool CompleteHandoff(string CurrentExecutable, string Operation, int ParentId, string? ExpectedVersion, string RunningVersion)
     {
-        if (!SelfUpdater.IsValidOperation(Operation))
+        if (!IsValidOperation(Operation))
             return false;
 
         // A mismatched version never signals the event, so the parent times out and rolls back.
@@ -168,7 +168,7 @@ public sealed class SelfUpdater
             // Parent already gone.
         }
 
-        SelfUpdater.CleanupOld(CurrentExecutable);
+        CleanupOld(CurrentExecutable);
         return true;
     }
 

@@ -40,7 +40,7 @@ public sealed class DemoController : INotifyPropertyChanged
     {
         IReadOnlyList<DemoScenario> All = DemoScenarios.All;
         // Scenarios are matched by Name. An unknown name is treated as index 0.
-        int Current = (All.ToList()).FindIndex(Scenario => Scenario.Name == Selected.Name);
+        int Current = All.ToList().FindIndex(Scenario => Scenario.Name == Selected.Name);
         // Adding the count keeps the index non-negative. With 5 scenarios, Previous from 0 gives
         // (0 - 1 + 5) % 5 = 4.
         Selected = All[((Current < 0 ? 0 : Current) + Offset + All.Count) % All.Count];
