@@ -14,13 +14,13 @@ public sealed class AppProcessProbe : IAppProcessProbe
 	{
 		// Matches on name first, then on the full path, so a program with the same name elsewhere
 		// does not count.
-		foreach(var P in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(ExecutablePath)))
+		foreach(var Candidate in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(ExecutablePath)))
 		{
-			using(P)
+			using(Candidate)
 			{
 				try
 				{
-					if(string.Equals(P.MainModule?.FileName, ExecutablePath, StringComparison.OrdinalIgnoreCase))
+					if(string.Equals(Candidate.MainModule?.FileName, ExecutablePath, StringComparison.OrdinalIgnoreCase))
 					{
 						return true;
 					}
